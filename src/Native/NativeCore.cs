@@ -1,0 +1,68 @@
+using System.Runtime.InteropServices;
+
+namespace GarteDex.Windows.Native;
+
+// 与 native/include/gartedex_core.h 一一对应的 P/Invoke 声明。
+// 约定: UTF-8 字符串、固定宽度整数、[UnmanagedFunctionPointer(Cdecl)] 委托。
+
+public enum ConversionMode
+{
+    JpegToJxl = 0,
+    JxlToJpeg = 1,
+}
+
+public enum TaskStatus
+{
+    Pending = 0,
+    Processing = 1,
+    Verifying = 2,
+    Completed = 3,
+    Failed = 4,
+    Skipped = 5,
+}
+
+/// <summary>
+/// The field order and the 128-byte inline string have to match the native struct exactly, or every
+/// field after the mismatch reads wrong.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct HardwareInfo
+{
+    public int TotalCores;
+    public int PerformanceCores;
+    public int EfficiencyCores;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+    public string ChipName;
+}
+
+public static class NativeCore
+{
+    // DLL 与 WinUI 可执行文件同目录分发，故用文件名解析路径
+    private const string DllName = "gartedex_core.dll";
+
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+    public static extern HardwareInfo qt_detect_hardware();
+
+    /// <summary>
+    /// The files array is marshalled as ANSI/LPStr pointers, and fileCount has to equal
+    /// files.Length.
+    /// </summary>
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void qt_start_batch(
+        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] files,
+        int fileCount, ConversionMode mode, int concurrency, int effort,
+        [MarshalAs(UnmanagedType.I1)] bool verifyLossless, ProgressCallback callback, nint userData);
+
+    /// <summary>
+    /// Any delegate handed to qt_start_batch must stay referenced until this call returns, or the
+    /// GC may collect it while native code still holds the pointer.
+    /// </summary>
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void qt_cancel_batch();
+
+    // 回调可能在工作线程触发；委托实例必须在 qt_cancel_batch 返回前保持存活
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void ProgressCallback(
+        long taskId, TaskStatus status, float progress, long savedBytes,
+        [MarshalAs(UnmanagedType.LPStr)] string errorMsg, nint userData);
+}
