@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using GarteDex.Windows.Helpers;
+using GarteDex.Windows.Native;
 
 namespace GarteDex.Windows.Models;
 

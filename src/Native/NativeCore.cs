@@ -7,11 +7,11 @@ namespace GarteDex.Windows.Native;
 
 public enum ConversionMode
 {
-    JpegToJxl = 0,
+    ShrinkJpeg = 0,
     JxlToJpeg = 1,
 }
 
-public enum TaskStatus
+public enum QTTaskStatus
 {
     Pending = 0,
     Processing = 1,
@@ -63,6 +63,6 @@ public static class NativeCore
     // 回调可能在工作线程触发；委托实例必须在 qt_cancel_batch 返回前保持存活
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void ProgressCallback(
-        long taskId, TaskStatus status, float progress, long savedBytes,
+        long taskId, QTTaskStatus status, float progress, long savedBytes,
         [MarshalAs(UnmanagedType.LPStr)] string errorMsg, nint userData);
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using GarteDex.Windows.Models;
+using GarteDex.Windows.Native;
 
 namespace GarteDex.Windows.Services;
 
