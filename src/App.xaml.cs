@@ -17,12 +17,13 @@ public partial class App : Application
     public App()
     {
         InitializeComponent();
-        // The first argument that is not the daemon flag is taken as the startup path; any later
-        // arguments are ignored.
+        // The first argument that is neither the daemon flag nor a mode flag of the Explorer verbs
+        // is taken as the startup path; any later arguments are ignored.
         LaunchPath.StartupPath = LaunchPath.NormalizeFromArguments(
             Environment.GetCommandLineArgs()
                 .Skip(1)
-                .Where(arg => !string.Equals(arg, LaunchPath.DaemonArg, StringComparison.OrdinalIgnoreCase))
+                .Where(arg => !string.Equals(arg, LaunchPath.DaemonArg, StringComparison.OrdinalIgnoreCase) &&
+                              !LaunchPath.ModeArgs.Contains(arg, StringComparer.OrdinalIgnoreCase))
                 .FirstOrDefault());
         // A null result means no usable path was given, so nothing is logged.
         if (LaunchPath.StartupPath is not null)
