@@ -48,7 +48,7 @@ public static class Program
                 }
 
                 DisplayCapability.WriteStartup("d3d=" + d3dAdapter);
-                Application.Start(_ =>
+                Application.Start(callbackParams =>
                 {
                     // Async continuations in the app need this context to resume on the UI thread.
                     var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());

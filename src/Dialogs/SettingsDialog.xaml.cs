@@ -21,6 +21,11 @@ public sealed partial class SettingsDialog : ContentDialog
         UpdateContextMenuUi();
 
         // 加载当前删除策略
+        // The items follow the enum's order, so an index is a strategy.
+        foreach (var strategy in Enum.GetValues<DeleteStrategy>())
+        {
+            DeleteStrategyComboBox.Items.Add(strategy.GetTitle());
+        }
         DeleteStrategyComboBox.SelectedIndex = (int)_viewModel.Settings.DeleteStrategy;
         UpdateDeleteStrategyDesc(_viewModel.Settings.DeleteStrategy);
 
