@@ -301,13 +301,10 @@ public static class ContextMenuInstaller
         var baseDir = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
         var msix = Path.Combine(baseDir, "GarteDex.ExplorerMenu.msix");
         var cer = Path.Combine(baseDir, "GarteDex.ExplorerMenu.cer");
-        var dllSrc = Path.Combine(baseDir, "GarteDexShell.dll");
         var clientExe = Path.Combine(baseDir, "GarteDex.Windows.exe");
 
         if (!File.Exists(msix))
             throw new FileNotFoundException("未找到 GarteDex.ExplorerMenu.msix，请重新编译客户端。", msix);
-        if (!File.Exists(dllSrc))
-            throw new FileNotFoundException("未找到 GarteDexShell.dll，请重新编译客户端。", dllSrc);
         if (!File.Exists(clientExe))
             throw new FileNotFoundException("未找到 GarteDex.Windows.exe。", clientExe);
 
