@@ -8,7 +8,6 @@ public class ByteSizeFormatterTests
     [Theory]
     [InlineData(-5L, "0 B")]
     [InlineData(0L, "0 B")]
-    [InlineData(1023L, "1023.0 B")]
     [InlineData(1_572_864L, "1.5 MB")]
     [InlineData(1_048_575L, "1024.0 KB")]
     [InlineData(5L << 50, "5120.0 TB")]

@@ -12,9 +12,12 @@ internal static class TestEnvironment
     /// the tests get a folder of their own.
     /// </summary>
     [ModuleInitializer]
-    internal static void IsolateAppData() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-            Directory.CreateTempSubdirectory("gartedex-data-").FullName);
+    internal static void IsolateAppData()
+    {
+        var folder = Directory.CreateTempSubdirectory("gartedex-data-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(folder, recursive: true);
+    }
 }
 
 /// <summary>
