@@ -2,7 +2,8 @@
  * gartedex_core: lossless JPEG <-> JPEG XL batches on worker threads.
  *
  * The C ABI that src/Native/NativeCore.cs declares: cdecl, fixed-width integers, enums passed as
- * 32-bit values, a one-byte bool and narrow (UTF-8 on Linux, ANSI code page on Windows) strings.
+ * 32-bit values, a one-byte bool and UTF-8 strings (the chip name in the ANSI code page on
+ * Windows).
  */
 #ifndef GARTEDEX_CORE_H
 #define GARTEDEX_CORE_H

@@ -60,11 +60,11 @@ struct Cancelled {};
 // ---- files ------------------------------------------------------------------------------------
 
 #if defined(_WIN32)
-// The marshaller hands paths over in the ANSI code page, so they are widened from it.
+// The marshaller hands paths over in UTF-8, so they are widened from it.
 std::wstring Wide(const std::string &path) {
-    int n = MultiByteToWideChar(CP_ACP, 0, path.c_str(), -1, nullptr, 0);
+    int n = MultiByteToWideChar(CP_UTF8, 0, path.c_str(), -1, nullptr, 0);
     std::wstring wide(n > 0 ? n : 1, L'\0');
-    MultiByteToWideChar(CP_ACP, 0, path.c_str(), -1, &wide[0], n);
+    MultiByteToWideChar(CP_UTF8, 0, path.c_str(), -1, &wide[0], n);
     return wide;
 }
 FILE *Open(const std::string &path, const wchar_t *mode) { return _wfopen(Wide(path).c_str(), mode); }

@@ -335,7 +335,7 @@ namespace GarteDex.Windows.Controls
             _uniforms.MouseActive = false;
             _uniforms.MousePos = Vector2.Zero;
             _targetSheen = IsButtonEnabled ? BaseSheen : 0.4f;
-            _targetSpeed = BaseSpeed * (IsProcessing ? 2.4f : 1.0f);
+            _targetSpeed = IsButtonEnabled ? BaseSpeed * (IsProcessing ? 2.4f : 1.0f) : 0.06f;
         }
 
         private void OnPointerPressed(object sender, PointerRoutedEventArgs e)

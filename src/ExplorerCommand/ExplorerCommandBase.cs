@@ -69,7 +69,7 @@ public abstract class ExplorerCommandBase : IExplorerCommand
                 info.ArgumentList.Add(path);
             }
 
-            System.Diagnostics.Process.Start(info);
+            System.Diagnostics.Process.Start(info)?.Dispose();
             return 0;
         }
         catch

@@ -19,9 +19,11 @@ public static class ByteSizeFormatter
         if (order >= SizeSuffixes.Length)
             order = SizeSuffixes.Length - 1;
 
-        // Rounding to one decimal can reach 1024.0 just under the next unit, e.g. 1,048,575 bytes
-        // shows "1024.0 KB".
+        // Rounding to one decimal can reach 1024.0 just under the next unit, e.g. 1,048,575 bytes;
+        // that value moves up a unit and shows "1.0 MB".
         double val = Math.Round((double)bytes / Math.Pow(1024, order), 1);
+        if (val >= 1024 && order < SizeSuffixes.Length - 1)
+            val = Math.Round((double)bytes / Math.Pow(1024, ++order), 1);
         return $"{val:F1} {SizeSuffixes[order]}";
     }
     
@@ -42,6 +44,8 @@ public static class ByteSizeFormatter
             order = SizeSuffixes.Length - 1;
 
         double val = Math.Round((double)bytes / Math.Pow(1024, order), 1);
+        if (val >= 1024 && order < SizeSuffixes.Length - 1)
+            val = Math.Round((double)bytes / Math.Pow(1024, ++order), 1);
         return ($"{val:F1}", SizeSuffixes[order]);
     }
 }

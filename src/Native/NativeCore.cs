@@ -44,12 +44,12 @@ public static class NativeCore
     public static extern HardwareInfo qt_detect_hardware();
 
     /// <summary>
-    /// The files array is marshalled as ANSI/LPStr pointers, and fileCount has to equal
+    /// The files array is marshalled as UTF-8 pointers, and fileCount has to equal
     /// files.Length.
     /// </summary>
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void qt_start_batch(
-        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] files,
+        [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(Utf8StringArrayMarshaler))] string[] files,
         int fileCount, ConversionMode mode, int concurrency, int effort,
         [MarshalAs(UnmanagedType.I1)] bool verifyLossless, ProgressCallback callback, nint userData);
 
@@ -64,5 +64,39 @@ public static class NativeCore
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void ProgressCallback(
         long taskId, QTTaskStatus status, float progress, long savedBytes,
-        [MarshalAs(UnmanagedType.LPStr)] string errorMsg, nint userData);
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string errorMsg, nint userData);
+}
+
+/// <summary>
+/// Marshals a string[] as an array of UTF-8 pointers, which LPArray cannot do. A null entry ends
+/// the array so that it can be freed once the call returns; the native side copies the list.
+/// </summary>
+internal sealed class Utf8StringArrayMarshaler : ICustomMarshaler
+{
+    private static readonly Utf8StringArrayMarshaler Instance = new();
+
+    public static ICustomMarshaler GetInstance(string cookie) => Instance;
+
+    public nint MarshalManagedToNative(object managedObj)
+    {
+        var strings = (string[])managedObj;
+        nint array = Marshal.AllocHGlobal(nint.Size * (strings.Length + 1));
+        for (int i = 0; i < strings.Length; i++)
+            Marshal.WriteIntPtr(array, i * nint.Size, Marshal.StringToCoTaskMemUTF8(strings[i]));
+        Marshal.WriteIntPtr(array, strings.Length * nint.Size, 0);
+        return array;
+    }
+
+    public void CleanUpNativeData(nint pNativeData)
+    {
+        for (int i = 0; Marshal.ReadIntPtr(pNativeData, i * nint.Size) is var item && item != 0; i++)
+            Marshal.FreeCoTaskMem(item);
+        Marshal.FreeHGlobal(pNativeData);
+    }
+
+    public object MarshalNativeToManaged(nint pNativeData) => throw new NotSupportedException();
+
+    public void CleanUpManagedData(object managedObj) { }
+
+    public int GetNativeDataSize() => -1;
 }

@@ -329,7 +329,7 @@ public static class ContextMenuInstaller
 
             // A completed operation can still carry an error, so ExtendedErrorCode is checked in
             // addition to exceptions.
-            var r = await pm.AddPackageByUriAsync(new Uri(msix), options);
+            var r = await pm.AddPackageByUriAsync(new Uri(msix), options).AsTask().ConfigureAwait(false);
             if (r.ExtendedErrorCode != null)
             {
                 throw new InvalidOperationException(
@@ -393,7 +393,7 @@ public static class ContextMenuInstaller
         };
 
         WriteLog("register manifest=" + manifestSrc);
-        var result = await pm.RegisterPackageByUriAsync(manifestUri, options);
+        var result = await pm.RegisterPackageByUriAsync(manifestUri, options).AsTask().ConfigureAwait(false);
         if (result.ExtendedErrorCode != null)
         {
             throw new InvalidOperationException(
@@ -415,7 +415,7 @@ public static class ContextMenuInstaller
         foreach (var package in packages)
         {
             WriteLog("remove package " + package.Id.FullName);
-            await pm.RemovePackageAsync(package.Id.FullName);
+            await pm.RemovePackageAsync(package.Id.FullName).AsTask().ConfigureAwait(false);
         }
     }
 

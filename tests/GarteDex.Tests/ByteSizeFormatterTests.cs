@@ -9,7 +9,7 @@ public class ByteSizeFormatterTests
     [InlineData(-5L, "0 B")]
     [InlineData(0L, "0 B")]
     [InlineData(1_572_864L, "1.5 MB")]
-    [InlineData(1_048_575L, "1024.0 KB")]
+    [InlineData(1_048_575L, "1.0 MB")]
     [InlineData(5L << 50, "5120.0 TB")]
     public void Format_PicksTheUnitAndRoundsToOneDecimal(long bytes, string expected)
     {

@@ -13,7 +13,8 @@ public sealed class NativeCoreTests : IDisposable
     private static readonly byte[] Photo =
         File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "photo.jpg"));
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("gartedex-core-").FullName;
+    // A non-ASCII folder, so that every path has to reach the core as UTF-8.
+    private readonly string _dir = Directory.CreateTempSubdirectory("gartedex-core-照片-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
