@@ -171,24 +171,24 @@ namespace GarteDex.Windows.Controls
             if (IsButtonEnabled)
             {
                 TitleTextBlock.Foreground = new SolidColorBrush(isLight ? ColorHelper.FromArgb(255, 10, 11, 13) : Colors.White);
-                var colorNl = isLight ? ColorHelper.FromArgb(255, 0, 103, 192) : ColorHelper.FromArgb(255, 96, 205, 255);
-                StarTextBlock.Foreground = new SolidColorBrush(colorNl);
-                Bar1.Background = new SolidColorBrush(colorNl);
-                Bar2.Background = new SolidColorBrush(colorNl);
-                Bar3.Background = new SolidColorBrush(colorNl);
+                var accentColor = isLight ? ColorHelper.FromArgb(255, 0, 103, 192) : ColorHelper.FromArgb(255, 96, 205, 255);
+                StarTextBlock.Foreground = new SolidColorBrush(accentColor);
+                Bar1.Background = new SolidColorBrush(accentColor);
+                Bar2.Background = new SolidColorBrush(accentColor);
+                Bar3.Background = new SolidColorBrush(accentColor);
 
                 ToolTipService.SetToolTip(this.RootButton, IsProcessing ? "正在多核转码中..." : "开始执行处理");
             }
             else
             {
                 TitleTextBlock.Foreground = new SolidColorBrush(isLight ? ColorHelper.FromArgb(255, 113, 118, 125) : ColorHelper.FromArgb(255, 161, 161, 170));
-                var colorDo = isLight
+                var dimmedAccentColor = isLight
                     ? ColorHelper.FromArgb(140, 0, 103, 192)
                     : ColorHelper.FromArgb(140, 96, 205, 255);
-                StarTextBlock.Foreground = new SolidColorBrush(colorDo);
-                Bar1.Background = new SolidColorBrush(colorDo);
-                Bar2.Background = new SolidColorBrush(colorDo);
-                Bar3.Background = new SolidColorBrush(colorDo);
+                StarTextBlock.Foreground = new SolidColorBrush(dimmedAccentColor);
+                Bar1.Background = new SolidColorBrush(dimmedAccentColor);
+                Bar2.Background = new SolidColorBrush(dimmedAccentColor);
+                Bar3.Background = new SolidColorBrush(dimmedAccentColor);
 
                 ToolTipService.SetToolTip(this.RootButton, "请先拖入或导入照片");
             }
