@@ -17,34 +17,34 @@ public abstract class ExplorerCommandBase : IExplorerCommand
     public int GetTitle(nint psiItemArray, out nint ppszName)
     {
         ppszName = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(Title);
-        return 0;
+        return HResults.S_OK;
     }
 
     public int GetIcon(nint psiItemArray, out nint ppszIcon)
     {
         // Uses the executable's own path so the shell shows its default icon.
         ppszIcon = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(ExePath);
-        return 0;
+        return HResults.S_OK;
     }
 
     public int GetToolTip(nint psiItemArray, out nint ppszInfotip)
     {
         ppszInfotip = nint.Zero;
-        // E_NOTIMPL: no tooltip is offered.
-        return unchecked((int)0x80004001);
+        // No tooltip is offered.
+        return HResults.E_NOTIMPL;
     }
 
     public int GetCanonicalName(out Guid pguidCommandName)
     {
         pguidCommandName = CanonicalName;
-        return 0;
+        return HResults.S_OK;
     }
 
     public int GetState(nint psiItemArray, bool fOkToBeSlow, out uint pCmdState)
     {
         // ECS_ENABLED (0): the verb is always shown and enabled, whatever is selected.
         pCmdState = 0u;
-        return 0;
+        return HResults.S_OK;
     }
 
     public int Invoke(nint psiItemArray, nint pbc)
@@ -54,7 +54,7 @@ public abstract class ExplorerCommandBase : IExplorerCommand
             var paths = ShellItems.GetFilePaths(psiItemArray);
             if (paths.Count == 0)
             {
-                return 0;
+                return HResults.S_OK;
             }
 
             // Starts a new instance rather than doing the work inside the COM server; ArgumentList
@@ -70,26 +70,26 @@ public abstract class ExplorerCommandBase : IExplorerCommand
             }
 
             System.Diagnostics.Process.Start(info)?.Dispose();
-            return 0;
+            return HResults.S_OK;
         }
         catch
         {
-            // E_FAIL when the selection cannot be read or the process cannot start.
-            return unchecked((int)0x80004005);
+            // The selection cannot be read or the process cannot start.
+            return HResults.E_FAIL;
         }
     }
 
     public int GetFlags(out uint pFlags)
     {
         pFlags = 0;
-        return 0;
+        return HResults.S_OK;
     }
 
     public int EnumSubCommands(out nint ppEnum)
     {
         ppEnum = nint.Zero;
-        // E_NOTIMPL: a flat verb with no submenu.
-        return unchecked((int)0x80004001);
+        // A flat verb with no submenu.
+        return HResults.E_NOTIMPL;
     }
 
     private static string ExePath

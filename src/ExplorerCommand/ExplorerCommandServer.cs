@@ -18,8 +18,8 @@ internal sealed class CommandClassFactory : IClassFactory
         ppvObject = nint.Zero;
         if (pUnkOuter != nint.Zero)
         {
-            // CLASS_E_NOAGGREGATION: these objects cannot be aggregated.
-            return unchecked((int)0x80040110);
+            // These objects cannot be aggregated.
+            return HResults.CLASS_E_NOAGGREGATION;
         }
 
         var unknown = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(_create());
@@ -34,7 +34,7 @@ internal sealed class CommandClassFactory : IClassFactory
     /// <summary>
     /// The server's life is the message loop, not lock counts, so locking is a no-op.
     /// </summary>
-    public int LockServer(bool fLock) => 0;
+    public int LockServer(bool fLock) => HResults.S_OK;
 }
 
 internal static class ExplorerCommandServer
