@@ -23,10 +23,9 @@ internal sealed class CommandClassFactory : IClassFactory
         }
 
         var unknown = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(_create());
-        var iid = riid;
         // QueryInterface adds its own reference, so the temporary IUnknown reference is released
         // whatever the result.
-        var hr = System.Runtime.InteropServices.Marshal.QueryInterface(unknown, in iid, out ppvObject);
+        var hr = System.Runtime.InteropServices.Marshal.QueryInterface(unknown, in riid, out ppvObject);
         System.Runtime.InteropServices.Marshal.Release(unknown);
         return hr;
     }
@@ -60,13 +59,10 @@ internal static class ExplorerCommandServer
 
         try
         {
-            var compressCls = CommandIds.Compress;
-            var restoreCls = CommandIds.Restore;
-
             // Registered with multiple-use so one running server answers every activation request
             // from Explorer.
             var hr = NativeMethods.CoRegisterClassObject(
-                in compressCls,
+                in CommandIds.Compress,
                 new CommandClassFactory(() => new CompressCommand()),
                 4u, // CLSCTX_LOCAL_SERVER
                 1u, // REGCLS_MULTIPLEUSE
@@ -79,7 +75,7 @@ internal static class ExplorerCommandServer
             }
 
             hr = NativeMethods.CoRegisterClassObject(
-                in restoreCls,
+                in CommandIds.Restore,
                 new CommandClassFactory(() => new RestoreCommand()),
                 4u, // CLSCTX_LOCAL_SERVER
                 1u, // REGCLS_MULTIPLEUSE

@@ -5,9 +5,9 @@ namespace GarteDex.Windows.ExplorerCommand;
 
 internal static class ShellItems
 {
-    public static System.Collections.Generic.List<string> GetFilePaths(nint psiItemArray)
+    public static List<string> GetFilePaths(nint psiItemArray)
     {
-        var paths = new System.Collections.Generic.List<string>();
+        var paths = new List<string>();
         if (psiItemArray == nint.Zero)
         {
             return paths;
