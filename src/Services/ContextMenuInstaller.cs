@@ -23,12 +23,6 @@ public static class ContextMenuInstaller
     private const string RestoreKeyName = "GarteDex.Restore";
     private const string SparsePackageName = "GarteDex.ExplorerMenu";
     private const string SparsePublisher = "CN=GarteDex";
-    /// <summary>
-    /// Shell change-notification event id passed to SHChangeNotify; the item pointers passed with
-    /// it are both null, so no id-list payload is read.
-    /// </summary>
-    private const int ShcneAssocChanged = 0x08000000;
-    private const uint ShcnfIdList = 0;
 
     /// <summary>
     /// Cached after the first probe; null means not yet probed, so the WinRT package lookup runs at
@@ -459,8 +453,9 @@ public static class ContextMenuInstaller
 
     private static void NotifyShell()
     {
-        NativeMethods.SHChangeNotify(ShcneAssocChanged,
-            ShcnfIdList, IntPtr.Zero, IntPtr.Zero);
+        // The item pointers are both null, so no id-list payload is read.
+        NativeMethods.SHChangeNotify(NativeMethods.SHCNE_ASSOCCHANGED,
+            NativeMethods.SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
     }
 
     private static void RestartExplorer()
