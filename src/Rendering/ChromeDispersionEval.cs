@@ -39,7 +39,7 @@ public static class ChromeDispersionEval
                 // Signed distance to the outline: negative inside. The coverage ramps over the two
                 // pixels around the outline, which softens the edge.
                 var edge = dist - radius;
-                var alpha = 1f - Smoothstep(-1f, 1f, edge);
+                var alpha = 1f - MeshGradientEval.Smoothstep(-1f, 1f, edge);
                 if (alpha <= 0f)
                 {
                     pixels[idx + 0] = 0;
@@ -78,10 +78,10 @@ public static class ChromeDispersionEval
                 }
 
                 // Premultiplied, as WriteableBitmap expects.
-                pixels[idx + 0] = ToByte(color.Z * alpha);
-                pixels[idx + 1] = ToByte(color.Y * alpha);
-                pixels[idx + 2] = ToByte(color.X * alpha);
-                pixels[idx + 3] = ToByte(alpha);
+                pixels[idx + 0] = MeshGradientEval.ToByte(color.Z * alpha);
+                pixels[idx + 1] = MeshGradientEval.ToByte(color.Y * alpha);
+                pixels[idx + 2] = MeshGradientEval.ToByte(color.X * alpha);
+                pixels[idx + 3] = MeshGradientEval.ToByte(alpha);
             }
         }
     }
@@ -95,7 +95,7 @@ public static class ChromeDispersionEval
         ChromeDispersionUniforms u)
     {
         // slope is 1 at the outline and 0 at the inner edge of the bevel.
-        var slope = 1f - Saturate(depth / bevel);
+        var slope = 1f - MeshGradientEval.Saturate(depth / bevel);
         var bend = slope * slope * 0.09f;
         // The texture is 4.4 times wider than high, so the same displacement in uv is scaled to
         // look alike in both directions.
@@ -127,24 +127,9 @@ public static class ChromeDispersionEval
         // The band leans with height and runs from 0.3 before the left end to 0.3 past the right
         // end, so it enters and leaves the face fully.
         var along = uv.X + (uv.Y - 0.5f) * 0.25f;
-        var centre = -0.3f + 1.6f * Frac(phase);
+        var centre = -0.3f + 1.6f * MeshGradientEval.Frac(phase);
         var band = (along - centre) / 0.09f;
         tone += MathF.Exp(-band * band) * u.Sheen * (u.IsLight ? 0.05f : 0.16f);
         return tone;
     }
-
-    private static float Smoothstep(float edge0, float edge1, float x)
-    {
-        var t = Saturate((x - edge0) / (edge1 - edge0));
-        return t * t * (3f - 2f * t);
-    }
-
-    /// <summary>
-    /// Truncation, not rounding: 1.0 maps to 255 while 0.999 maps to 254.
-    /// </summary>
-    private static byte ToByte(float x) => (byte)(Math.Clamp(x, 0f, 1f) * 255f);
-
-    private static float Saturate(float x) => Math.Clamp(x, 0f, 1f);
-
-    private static float Frac(float x) => x - MathF.Floor(x);
 }

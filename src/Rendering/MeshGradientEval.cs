@@ -194,7 +194,7 @@ public static class MeshGradientEval
         return Lerp(Lerp(a, b, i.X), Lerp(c, d, i.X), i.Y);
     }
 
-    private static float Smoothstep(float edge0, float edge1, float x)
+    internal static float Smoothstep(float edge0, float edge1, float x)
     {
         // When edge0 equals edge1 the division yields infinity or NaN.
         var t = Saturate((x - edge0) / (edge1 - edge0));
@@ -204,11 +204,11 @@ public static class MeshGradientEval
     /// <summary>
     /// Truncation, not rounding: 1.0 maps to 255 while 0.999 maps to 254.
     /// </summary>
-    private static byte ToByte(float x) => (byte)(Math.Clamp(x, 0f, 1f) * 255f);
+    internal static byte ToByte(float x) => (byte)(Math.Clamp(x, 0f, 1f) * 255f);
 
-    private static float Saturate(float x) => Math.Clamp(x, 0f, 1f);
+    internal static float Saturate(float x) => Math.Clamp(x, 0f, 1f);
 
-    private static float Frac(float x) => x - MathF.Floor(x);
+    internal static float Frac(float x) => x - MathF.Floor(x);
 
     private static float Lerp(float a, float b, float t) => a + (b - a) * t;
 }
